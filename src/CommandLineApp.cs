@@ -163,7 +163,7 @@ public static class CommandLineApp
         }
         Console.WriteLine();
 
-        var verbose = options.Verbosity >= CliVerbosity.Verbose;
+        var verbose = options.Verbosity >= Verbosity.Detailed;
         // The observer is created only when it has something to do; with neither verbose output
         // nor the console engine, the runner receives null.
         var observer = usingVstest || verbose
@@ -376,8 +376,7 @@ public static class CommandLineApp
 
         foreach (var run in runs)
         {
-            // This is printed as the start time but is read from the finish ticks.
-            var started = new DateTime(run.FinishedUtcTicks, DateTimeKind.Utc).ToLocalTime();
+            var started = new DateTime(run.StartedUtcTicks, DateTimeKind.Utc).ToLocalTime();
             // Both tick values are UTC, so their difference is the run's length regardless of time
             // zone.
             var duration = TimeSpan.FromTicks(run.FinishedUtcTicks - run.StartedUtcTicks);

@@ -1,0 +1,3 @@
+using TestBench.Cli;
+
+return await CommandLineApp.RunAsync(args);
