@@ -86,12 +86,13 @@ public class RunEngineTests
     }
 
     [Fact]
-    public async Task Run_detailed_streams_the_build_output()
+    public async Task Run_detailed_streams_the_build_output_and_records_nothing_without_history()
     {
         using var work = new Workspace();
-        var (exit, output) = await work.Cli("run", "-p", work.Tests, "--no-history", "-v", "detailed");
+        var (exit, output) = await work.Cli("run", "-p", work.Tests, "--no-history", "-v", "detailed", "--db", work.Db);
         Assert.Equal(0, exit);
         Assert.Contains("Build started", output);
+        Assert.Contains("No recorded runs yet.", (await work.Cli("history", "--db", work.Db)).Out);
     }
 
     [Fact]
