@@ -41,7 +41,7 @@ internal sealed class Workspace : IDisposable
         var recorder = new RunRecorder(Db, null);
         var manifest = recorder.CaptureSource(Root, CancellationToken.None)?.ManifestId;
         var tests = results.Select(r => new TestResult(r.Name.Split('(')[0], r.Name, r.Status, TimeSpan.FromMilliseconds(5), null, null, r.Output)).ToList();
-        return recorder.SaveRun(new TestRun(tests, started, started.AddSeconds(5), false, ""), Tests, true, manifest, agent, null);
+        return recorder.SaveRun(new TestRun(tests, started, started.AddSeconds(5), false, ""), At("Calc.Tests/Calc.Tests.csproj"), true, manifest, agent, null);
     }
 
     public async Task<(int Exit, string Out)> Cli(params string[] args)
