@@ -11,9 +11,8 @@ public class DiscoveryTests
         using var work = new Workspace();
         var (exit, output) = await work.Cli("discover", "-p", work.Tests);
         Assert.Equal(0, exit);
-        Assert.Contains("Calc.Tests.CalculatorTests", output);
-        Assert.Contains("[Theory] Discounts  [Category=Pricing]", output);
-        Assert.Contains("[Fact]   Divides  (skipped: not yet)", output);
+        output.Shows("Calc.Tests.CalculatorTests", "[Theory] Discounts  [Category=Pricing]",
+            "[Fact]   Divides  (skipped: not yet)");
         Assert.EndsWith("3 test(s).", output.Trim());
         Assert.Contains("\"FullyQualifiedName\": \"Calc.Tests.CalculatorTests.Discounts\"", (await work.Cli("discover", "-p", work.Tests, "--json")).Out);
         Assert.Equal(2, (await work.Cli("discover", "-p", work.At("missing"))).Exit);
@@ -25,10 +24,7 @@ public class DiscoveryTests
         using var work = new Workspace();
         var (exit, output) = await work.Cli("verify", "-p", work.Tests, "-f", "Category=Pricing");
         Assert.Equal(0, exit);
-        Assert.Contains("Discovered 3 test(s) statically.", output);
-        Assert.Contains("Runner reported 2 result(s).", output);
-        Assert.Contains("Matched:      1", output);
-        Assert.Contains("Not executed: 2", output);
+        output.Shows("Discovered 3 test(s) statically.", "Runner reported 2 result(s).", "Matched:      1", "Not executed: 2");
 
         work.Write("Calc.Tests/HiddenTests.cs", """
             namespace Calc.Tests;
@@ -37,8 +33,7 @@ public class DiscoveryTests
             """);
         (exit, output) = await work.Cli("verify", "-p", work.Tests);
         Assert.Equal(1, exit);
-        Assert.Contains("Runtime-only: 1", output);
-        Assert.Contains("  Calc.Tests.HiddenTests.Hidden", output);
+        output.Shows("Runtime-only: 1", "  Calc.Tests.HiddenTests.Hidden");
     }
 
     [Fact]

@@ -29,9 +29,8 @@ public class FailureAnalysisTests
         var (exit, output) = await work.Cli("why", Adds, "-p", work.Tests, "--db", work.Db);
         Assert.Equal(0, exit);
         Assert.Matches(@"Last passed: \S+ \S+ \(run 2\)", output);
-        Assert.Contains("Most likely cause (1 of 2 changed files this test depends on):\n  Calc/Calculator.cs\n", output.ReplaceLineEndings("\n"));
-        Assert.Contains("modified  Calc/Notes.cs", output);
-        Assert.Contains("Timing: latest 5 ms, median 5 ms over 1 sample(s)", output);
+        output.Shows("Most likely cause (1 of 2 changed files this test depends on):\n  Calc/Calculator.cs\n",
+            "modified  Calc/Notes.cs", "Timing: latest 5 ms, median 5 ms over 1 sample(s)");
         output = (await work.Cli("why", Adds, "--db", work.Db)).Out;
         Assert.Contains("All files changed since then: 2", output);
         Assert.DoesNotContain("Most likely cause", output);
@@ -48,8 +47,7 @@ public class FailureAnalysisTests
         Assert.Contains($"{Adds} last passed in run 2 and first failed in run 3; 2 file(s) changed between them.", output);
         Assert.Matches(@"Last passed:  run 2 at \S+ \S+", output);
         Assert.Matches(@"First failed: run 3 at \S+ \S+", output);
-        Assert.Contains("modified  Calc/Calculator.cs\n  ... and 1 more (raise --limit)", output.ReplaceLineEndings("\n"));
-        Assert.Contains("testbench bisect " + Adds, output);
+        output.Shows("modified  Calc/Calculator.cs\n  ... and 1 more (raise --limit)", "testbench bisect " + Adds);
         Assert.Equal($"{Discounts} passes in the latest run (run 3).", (await work.Cli("broke", Discounts, "--db", work.Db)).Out.Trim());
     }
 
@@ -66,10 +64,8 @@ public class FailureAnalysisTests
         var (exit, output) = await work.Cli("bisect", Adds, "--db", work.Db, "--out", work.At("tree"));
         Assert.Equal(0, exit);
         Assert.Contains("Trial 1: 0 of 2 change(s) applied: passes\n  Trial 2: 2 of 2 change(s) applied: fails\n" +
-                        "  Trial 3: 1 of 2 change(s) applied: fails", output.ReplaceLineEndings("\n"));
-        Assert.Contains("Proven: ", output);
-        Assert.Contains("\n  Calc/Calculator.cs\n", output.ReplaceLineEndings("\n"));
-        Assert.Contains("Tree under test left at: " + work.At("tree"), output);
+                        "  Trial 3: 1 of 2 change(s) applied: fails", output);
+        output.Shows("Proven: ", "\n  Calc/Calculator.cs\n", "Tree under test left at: " + work.At("tree"));
         (exit, output) = await work.Cli("bisect", Adds, "--db", work.Db, "--max-trials", "2");
         Assert.Equal((1, true), (exit, output.Contains("Ran out of trials")));
         Assert.Equal(1, (await work.Cli("bisect", Discounts, "--db", work.Db)).Exit);

@@ -19,9 +19,7 @@ public class HistoryTests
 
         work.Edit("Calc.Tests/CalculatorTests.cs", "public void Adds() =>", "public void Adds() { System.Threading.Thread.Sleep(300); } void Was() =>");
         (exit, output) = await work.Cli("run", "-p", work.Tests, "--db", work.Db);
-        Assert.Contains("(manifest 2, 5 row(s) written)", output);
-        Assert.Contains("Checks on run 4:", output);
-        Assert.Contains("Slower: Calc.Tests.CalculatorTests.Adds", output);
+        output.Shows("(manifest 2, 5 row(s) written)", "Checks on run 4:", "Slower: Calc.Tests.CalculatorTests.Adds");
     }
 
     [Fact]
@@ -47,8 +45,7 @@ public class HistoryTests
         var target = work.At("out");
         var (exit, output) = await work.Cli("replay", "1", "--db", work.Db, "--materialize-only", "--out", target);
         Assert.Equal(0, exit);
-        Assert.Contains($"Wrote 5 file(s) to {target}", output);
-        Assert.Contains("Test project: " + Path.Combine(target, "Calc.Tests"), output);
+        output.Shows($"Wrote 5 file(s) to {target}", "Test project: " + Path.Combine(target, "Calc.Tests"));
 
         File.WriteAllText(Path.Combine(target, "Calc", "Calculator.cs"), "mine");
         output = (await work.Cli("replay", "1", "--db", work.Db, "--materialize-only", "--out", target)).Out;

@@ -32,22 +32,19 @@ public class ImpactTests
         var calculator = work.At("Calc/Calculator.cs");
         var (exit, output) = await work.Cli("impact", "-p", work.Tests, "--file", calculator);
         Assert.Equal(0, exit);
-        Assert.Contains("Analysing 4 source file(s) across 2 project(s)...", output);
-        Assert.Contains("Rebuilding the map (no cached map)", output);
-        Assert.Contains("3 of 4 test(s) likely affected:", output);
+        output.Shows("Analysing 4 source file(s) across 2 project(s)...", "Rebuilding the map (no cached map)",
+            "3 of 4 test(s) likely affected:");
         Assert.DoesNotContain("Formats", output);
         var filter = output.Split('\n').Select(l => l.Trim()).Last(l => l.StartsWith("FullyQualifiedName="));
         Assert.Contains("3 passed   0 failed   1 skipped", (await work.Cli("run", "-p", work.Tests, "--no-history", "-f", filter)).Out);
 
         output = (await work.Cli("impact", "-p", work.Tests, "--file", work.At("Calc/Formatter.cs"))).Out;
-        Assert.Contains("Using the cached map.", output);
-        Assert.Contains("1 of 4 test(s) likely affected:\n  Calc.Tests.FormatterTests.Formats", output.ReplaceLineEndings("\n"));
+        output.Shows("Using the cached map.", "1 of 4 test(s) likely affected:\n  Calc.Tests.FormatterTests.Formats");
 
         work.Edit("Calc/Calculator.cs", "a + b", "b + a");
         Assert.Contains("Rebuilding the map (1 source file(s) changed)", (await work.Cli("impact", "-p", work.Tests, "--file", calculator)).Out);
         output = (await work.Cli("impact", "-p", work.Tests, "--file", work.At("Calc/Calc.csproj"))).Out;
-        Assert.Contains("Cannot narrow the run: ", output);
-        Assert.Contains("Run all 4 test(s).", output);
+        output.Shows("Cannot narrow the run: ", "Run all 4 test(s).");
         Assert.Equal(2, (await work.Cli("impact", "-p", work.Tests)).Exit);
     }
 
@@ -59,10 +56,9 @@ public class ImpactTests
         work.Write("Calc/Spare.cs", "namespace Calc; public class Spare { }");
         var (exit, output) = await work.Cli("untested", "-p", work.Tests);
         Assert.Equal(0, exit);
-        Assert.Contains("1 of 4 non-test type(s) reachable from 3 test(s); 2 of 4 file(s) reached by no test.", output);
-        Assert.Contains("Files no test can reach:\n  " + work.At("Calc/Spare.cs") + "\n      Calc.Spare", output.ReplaceLineEndings("\n"));
-        Assert.Contains("Calc.Unused, Calc.AlsoUnused", output);
-        Assert.Contains("   3  Calc.Calculator", output);
+        output.Shows("1 of 4 non-test type(s) reachable from 3 test(s); 2 of 4 file(s) reached by no test.",
+            "Files no test can reach:\n  " + work.At("Calc/Spare.cs") + "\n      Calc.Spare", "Calc.Unused, Calc.AlsoUnused",
+            "   3  Calc.Calculator");
         Assert.Contains("... and 1 more (raise --limit)", (await work.Cli("untested", "-p", work.Tests, "--limit", "1")).Out);
     }
 

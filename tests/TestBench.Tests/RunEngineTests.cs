@@ -45,15 +45,12 @@ public class RunEngineTests
         using var work = new Workspace();
         var (exit, output) = await work.Cli("command", "-p", work.Tests, "-f", "Category=Pricing", "-e", "GATE=1", "--build-key", "k");
         Assert.Equal(0, exit);
-        Assert.Contains("--filter Category=Pricing", output);
-        Assert.Contains("--environment GATE=1", output);
-        Assert.Contains(Path.Combine("testbench", "builds", "k"), output);
+        output.Shows("--filter Category=Pricing", "--environment GATE=1", Path.Combine("testbench", "builds", "k"));
 
         work.Write("Other.Tests/Other.Tests.csproj", File.ReadAllText(work.At("Calc.Tests/Calc.Tests.csproj")));
         (exit, output) = await work.Cli("command", "-p", work.Root);
         Assert.Equal(2, exit);
-        Assert.Contains("Calc.Tests.csproj", output);
-        Assert.Contains("Other.Tests.csproj", output);
+        output.Shows("Calc.Tests.csproj", "Other.Tests.csproj");
     }
 
     [Fact]
@@ -62,16 +59,13 @@ public class RunEngineTests
         using var work = new Workspace();
         var (exit, output) = await work.Cli("run", "-p", work.Tests, "--no-history");
         Assert.Equal(0, exit);
-        Assert.Contains("3 passed   0 failed   1 skipped", output);
-        Assert.Contains("SKIP  Calc.Tests.CalculatorTests.Divides", output);
+        output.Shows("3 passed   0 failed   1 skipped", "SKIP  Calc.Tests.CalculatorTests.Divides");
 
         work.Write("Calc.Tests/BrokenTests.cs", FailingTest);
         (exit, output) = await work.Cli("run", "-p", work.Tests, "--no-history", "--show-passed");
         Assert.Equal(1, exit);
-        Assert.Contains("FAILED  Calc.Tests.BrokenTests.Fails", output);
-        Assert.Contains("Assert.Equal() Failure", output);
-        Assert.Contains("Stack:", output);
-        Assert.Contains("PASS  Calc.Tests.CalculatorTests.Adds", output);
+        output.Shows("FAILED  Calc.Tests.BrokenTests.Fails", "Assert.Equal() Failure", "Stack:",
+            "PASS  Calc.Tests.CalculatorTests.Adds");
     }
 
     [Fact]
@@ -102,8 +96,7 @@ public class RunEngineTests
         work.Edit("Calc/Calculator.cs", "a + b;", "a + ;");
         var (exit, output) = await work.Cli("run", "-p", work.Tests, "--no-history");
         Assert.Equal(1, exit);
-        Assert.Contains("The runner produced no results", output);
-        Assert.Contains("error CS", output);
+        output.Shows("The runner produced no results", "error CS");
     }
 
     [Fact]

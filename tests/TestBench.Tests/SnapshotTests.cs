@@ -27,14 +27,11 @@ public class SnapshotTests
         using var work = new Workspace();
         var (exit, output) = await work.Cli("snapshots", "--dir", Pending(work));
         Assert.Equal(0, exit);
-        Assert.Contains("Snapshot Changes: 4", output);
-        Assert.Contains("NEW      New.verified.txt\n             + Name: x", output.ReplaceLineEndings("\n"));
-        Assert.Contains("CHANGED  " + Path.Combine("a", "One.verified.txt"), output);
-        Assert.Contains("... and 2 more", output);
+        output.Shows("Snapshot Changes: 4", "NEW      New.verified.txt\n             + Name: x",
+            "CHANGED  " + Path.Combine("a", "One.verified.txt"), "... and 2 more");
         Assert.DoesNotContain("Same", output);
-        Assert.Contains("Repeated changes:\n  \"Version: 1\" → \"Version: 2\"", output.ReplaceLineEndings("\n"));
-        Assert.Contains("2 of 2 can be accepted on this pattern alone", output);
-        Assert.Contains("Nothing changed. Pass --accept-all or --reject-all", output);
+        output.Shows("Repeated changes:\n  \"Version: 1\" → \"Version: 2\"", "2 of 2 can be accepted on this pattern alone",
+            "Nothing changed. Pass --accept-all or --reject-all");
         Assert.Equal(2, (await work.Cli("snapshots")).Exit);
         Assert.Contains("Snapshot Changes: 4", (await work.Cli("snapshots", "-p", work.At("s"))).Out);
     }

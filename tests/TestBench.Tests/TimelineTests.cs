@@ -17,7 +17,7 @@ public class TimelineTests
         work.Record(null, Start, ("N.Fails", Failed, "x"), ("N.Greets", Passed, "Hello a"));
         work.Record(null, Start, ("N.Fails", Passed, "y"), ("N.Greets", Passed, "Hello b"), ("N.New", Passed, null));
 
-        var output = (await work.Cli("drift", "--db", work.Db)).Out.ReplaceLineEndings("\n");
+        var output = (await work.Cli("drift", "--db", work.Db)).Out;
         Assert.Contains("Run 2 against run 1\n2 test(s) with changed output (1 still passing), 1 new.\n\n" +
                         "  N.Greets (Passed)   [still passing]\n      \"Hello a\" → \"Hello b\"\n\n  N.Fails (Failed → Passed)", output);
         Assert.Contains("New since: N.New", output);
@@ -27,7 +27,7 @@ public class TimelineTests
         Assert.Contains("Baseline 'ref' now points at run 1.", (await work.Cli("baseline", "1", "--db", work.Db, "--baseline", "ref", "--note", "n")).Out);
         Assert.Contains("Baseline 'ref' now points at run 2.", (await work.Cli("baseline", "--db", work.Db, "--baseline", "ref")).Out);
         Assert.Matches(@"^ref +run 2 +\S+ \S+$", (await work.Cli("baseline", "--db", work.Db)).Out.Trim());
-        Assert.Contains("Run 2 against baseline 'ref'\n0 test(s)", (await work.Cli("drift", "--db", work.Db, "--baseline", "ref")).Out.ReplaceLineEndings("\n"));
+        Assert.Contains("Run 2 against baseline 'ref'\n0 test(s)", (await work.Cli("drift", "--db", work.Db, "--baseline", "ref")).Out);
     }
 
     [Fact]
@@ -43,10 +43,9 @@ public class TimelineTests
         }
 
         var output = (await work.Cli("lost", "--db", work.Db)).Out;
-        Assert.Contains("Examined 5 captured run(s) across alice, bob.", output);
-        Assert.Contains("run 2 (alice) changed it; run 3 (bob) later put back the content of run 1", output);
-        Assert.Contains("Recover with: testbench replay 2 --materialize-only", output);
-        Assert.Contains("2 discarded change(s); 1 between different agents.", output);
+        output.Shows("Examined 5 captured run(s) across alice, bob.",
+            "run 2 (alice) changed it; run 3 (bob) later put back the content of run 1",
+            "Recover with: testbench replay 2 --materialize-only", "2 discarded change(s); 1 between different agents.");
         Assert.DoesNotContain("run 4 (bob) changed", (await work.Cli("lost", "--db", work.Db, "--cross-agent")).Out);
     }
 
@@ -63,10 +62,10 @@ public class TimelineTests
         work.Record(null, Start, (Adds, Passed, null));
 
         var output = (await work.Cli("flaky", "--db", work.Db)).Out;
-        Assert.Contains("1 flaky test(s) across 4 captured run(s).", output);
-        Assert.Contains($"{Discounts}: 1 flip(s) over 3 run(s)\n      run 1 passed → run 2 failed, code unchanged", output.ReplaceLineEndings("\n"));
+        output.Shows("1 flaky test(s) across 4 captured run(s).",
+            $"{Discounts}: 1 flip(s) over 3 run(s)\n      run 1 passed → run 2 failed, code unchanged");
         output = (await work.Cli("flaky", "--db", work.Db, "-p", work.Tests)).Out;
-        Assert.Contains($"{Adds}: 1 flip(s) over 4 run(s)\n      run 3 failed → run 4 passed", output.ReplaceLineEndings("\n"));
+        Assert.Contains($"{Adds}: 1 flip(s) over 4 run(s)\n      run 3 failed → run 4 passed", output);
     }
 
     [Fact]
@@ -80,9 +79,7 @@ public class TimelineTests
         var output = (await work.Cli("sessions", "--db", work.Db, "--out", work.At("report.html"))).Out;
         Assert.Matches(@"Session 1: .*, 2 run\(s\), agents: alice, bob", output);
         Assert.Matches(@"Session 2: .*, 1 run\(s\), agents: alice", output);
-        Assert.Contains("broke: N.T", output);
-        Assert.Contains("fixed: N.T", output);
-        Assert.Contains("Report written to " + work.At("report.html"), output);
+        output.Shows("broke: N.T", "fixed: N.T", "Report written to " + work.At("report.html"));
         Assert.Contains("<pre>Session 1", File.ReadAllText(work.At("report.html")));
         Assert.DoesNotContain("Session 2", (await work.Cli("sessions", "--db", work.Db, "--idle-gap", "200")).Out);
     }
@@ -97,8 +94,7 @@ public class TimelineTests
         work.Edit("Calc/Calculator.cs", "b + a", "a + b");
 
         var output = (await work.Cli("run", "-p", work.Tests, "--db", work.Db, "--agent", "bob")).Out;
-        Assert.Contains("Checks on run 3:", output);
-        Assert.Contains("Discarded work in Calc/Calculator.cs: run 2 (alice) changed it; run 3 (bob)", output);
-        Assert.Contains($"Output changed while still passing: {Adds}", output);
+        output.Shows("Checks on run 3:", "Discarded work in Calc/Calculator.cs: run 2 (alice) changed it; run 3 (bob)",
+            $"Output changed while still passing: {Adds}");
     }
 }

@@ -52,7 +52,7 @@ internal sealed class Workspace : IDisposable
         Console.SetError(output);
         try
         {
-            return (await CommandLineApp.RunAsync(args), output.ToString());
+            return (await CommandLineApp.RunAsync(args), output.ToString().ReplaceLineEndings("\n"));
         }
         finally
         {
@@ -66,5 +66,13 @@ internal sealed class Workspace : IDisposable
         Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
         Directory.Delete(Root, recursive: true);
         File.Delete(Db);
+    }
+}
+
+internal static class Expect
+{
+    public static void Shows(this string output, params string[] texts)
+    {
+        foreach (var text in texts) Assert.Contains(text, output);
     }
 }

@@ -26,28 +26,19 @@ public static class SessionBuilder
             var now = store.Results(run.Id).GroupBy(r => r.DisplayName).ToDictionary(g => g.Key, g => g.First().Status);
             if (previous is not null)
             {
-                string Names(TestStatus from, TestStatus to) =>
-                    string.Join(", ", now.Where(t => t.Value == to && previous.GetValueOrDefault(t.Key) == from && previous.ContainsKey(t.Key)).Select(t => t.Key));
-                var (broke, fixedTests) = (Names(TestStatus.Passed, TestStatus.Failed), Names(TestStatus.Failed, TestStatus.Passed));
-                changes[run.Id] = (broke.Length > 0 ? "broke: " + broke : "") +
-                                  (broke.Length > 0 && fixedTests.Length > 0 ? "; " : "") + (fixedTests.Length > 0 ? "fixed: " + fixedTests : "");
+                string Names(TestStatus from, TestStatus to) => string.Join(", ",
+                    now.Where(t => t.Value == to && previous.TryGetValue(t.Key, out var before) && before == from).Select(t => t.Key));
+                changes[run.Id] = string.Join("; ", new[] { ("broke", Names(TestStatus.Passed, TestStatus.Failed)), ("fixed", Names(TestStatus.Failed, TestStatus.Passed)) }
+                    .Where(c => c.Item2.Length > 0).Select(c => $"{c.Item1}: {c.Item2}"));
             }
             previous = now;
         }
 
-        List<WorkSession> sessions = [];
-        List<RunRecord> current = [];
+        List<List<RunRecord>> sessions = [];
         foreach (var run in runs)
-        {
-            if (current.Count > 0 && run.StartedUtcTicks - current[^1].FinishedUtcTicks > idleGap.Ticks)
-            {
-                sessions.Add(new WorkSession(current, changes));
-                current = [];
-            }
-            current.Add(run);
-        }
-        if (current.Count > 0) sessions.Add(new WorkSession(current, changes));
-        return sessions;
+            if (sessions.Count == 0 || run.StartedUtcTicks - sessions[^1][^1].FinishedUtcTicks > idleGap.Ticks) sessions.Add([run]);
+            else sessions[^1].Add(run);
+        return sessions.Select(runsInSession => new WorkSession(runsInSession, changes)).ToList();
     }
 }
 

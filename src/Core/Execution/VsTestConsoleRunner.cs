@@ -24,12 +24,12 @@ public sealed partial class VsTestConsoleRunner : ITestRunner
             if (exitCode != 0) return new TestRun([], started, DateTime.UtcNow, true, buildOutput);
         }
 
-        var assembly = buildDirectory is null
+        var isolatedBin = buildDirectory is null ? null : Path.Combine(buildDirectory, "bin");
+        var assembly = isolatedBin is null
             ? TestAssemblyLocator.Find(options.ProjectPath, options.Configuration)
-            : Directory.Exists(buildDirectory)
-                ? Directory.EnumerateFiles(buildDirectory, TestAssemblyLocator.AssemblyName(options.ProjectPath) + ".dll",
-                    SearchOption.AllDirectories).Where(f => f.Contains($"{Path.DirectorySeparatorChar}bin{Path.DirectorySeparatorChar}"))
-                    .MaxBy(File.GetLastWriteTimeUtc)
+            : Directory.Exists(isolatedBin)
+                ? Directory.EnumerateFiles(isolatedBin, TestAssemblyLocator.AssemblyName(options.ProjectPath) + ".dll",
+                    SearchOption.AllDirectories).MaxBy(File.GetLastWriteTimeUtc)
                 : null;
         if (assembly is null)
             return new TestRun([], started, DateTime.UtcNow, true, "No built test assembly found for " + options.ProjectPath);
@@ -60,21 +60,11 @@ public sealed partial class VsTestConsoleRunner : ITestRunner
     {
         var match = ResultLine().Match(line);
         if (!match.Success) return null;
-        var duration = TimeSpan.Zero;
-        foreach (Match part in DurationPart().Matches(match.Groups[3].Value))
-        {
-            var amount = double.Parse(part.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture);
-            duration += part.Groups[2].Value switch
-            {
-                "ms" => TimeSpan.FromMilliseconds(amount),
-                "s" => TimeSpan.FromSeconds(amount),
-                "m" => TimeSpan.FromMinutes(amount),
-                _ => TimeSpan.FromHours(amount),
-            };
-        }
+        var milliseconds = DurationPart().Matches(match.Groups[3].Value).Sum(part =>
+            double.Parse(part.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture) *
+            part.Groups[2].Value switch { "ms" => 1, "s" => 1000, "m" => 60_000, _ => 3_600_000 });
         var name = match.Groups[2].Value;
-        var status = Enum.Parse<TestStatus>(match.Groups[1].Value);
-        return new TestResult(name, name, status, duration, null, null, null);
+        return new TestResult(name, name, Enum.Parse<TestStatus>(match.Groups[1].Value), TimeSpan.FromMilliseconds(milliseconds), null, null, null);
     }
 
     [GeneratedRegex(@"^\s*(Passed|Failed|Skipped)\s+(\S.*?)(?:\s+\[([^\]]*)\])?\s*$")]

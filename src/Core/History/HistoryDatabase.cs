@@ -6,17 +6,17 @@ namespace TestBench.Core.History;
 public sealed class HistoryDatabase : IDisposable
 {
     private const string Schema = """
-        CREATE TABLE IF NOT EXISTS blobs(hash TEXT PRIMARY KEY, content BLOB NOT NULL);
-        CREATE TABLE IF NOT EXISTS manifests(id INTEGER PRIMARY KEY, root TEXT NOT NULL, hash TEXT NOT NULL, UNIQUE(root, hash));
-        CREATE TABLE IF NOT EXISTS manifest_files(manifest_id INTEGER NOT NULL, path TEXT NOT NULL, hash TEXT NOT NULL,
+        CREATE TABLE IF NOT EXISTS blobs(hash TEXT PRIMARY KEY, content BLOB);
+        CREATE TABLE IF NOT EXISTS manifests(id INTEGER PRIMARY KEY, root TEXT, hash TEXT, UNIQUE(root, hash));
+        CREATE TABLE IF NOT EXISTS manifest_files(manifest_id INTEGER, path TEXT, hash TEXT,
             PRIMARY KEY(manifest_id, path));
-        CREATE TABLE IF NOT EXISTS runs(id INTEGER PRIMARY KEY, project TEXT NOT NULL, started_ticks INTEGER NOT NULL,
-            finished_ticks INTEGER NOT NULL, passed INTEGER NOT NULL, failed INTEGER NOT NULL, skipped INTEGER NOT NULL,
-            did_build INTEGER NOT NULL, runner_failure INTEGER NOT NULL, manifest_id INTEGER, agent TEXT, note TEXT);
-        CREATE TABLE IF NOT EXISTS results(run_id INTEGER NOT NULL, name TEXT NOT NULL, fqn TEXT NOT NULL, status TEXT NOT NULL,
-            duration_ms REAL NOT NULL, error_message TEXT, stack_trace TEXT, output TEXT);
+        CREATE TABLE IF NOT EXISTS runs(id INTEGER PRIMARY KEY, project TEXT, started_ticks INTEGER,
+            finished_ticks INTEGER, passed INTEGER, failed INTEGER, skipped INTEGER,
+            did_build INTEGER, runner_failure INTEGER, manifest_id INTEGER, agent TEXT, note TEXT);
+        CREATE TABLE IF NOT EXISTS results(run_id INTEGER, name TEXT, fqn TEXT, status TEXT,
+            duration_ms REAL, error_message TEXT, stack_trace TEXT, output TEXT);
         CREATE INDEX IF NOT EXISTS results_by_run ON results(run_id);
-        CREATE TABLE IF NOT EXISTS baselines(name TEXT PRIMARY KEY, run_id INTEGER NOT NULL, created_ticks INTEGER NOT NULL, note TEXT);
+        CREATE TABLE IF NOT EXISTS baselines(name TEXT PRIMARY KEY, run_id INTEGER, created_ticks INTEGER, note TEXT);
         """;
 
     private HistoryDatabase(string path, SqliteConnection connection)
