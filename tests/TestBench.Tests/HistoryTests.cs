@@ -28,9 +28,9 @@ public class HistoryTests
         using var work = new Workspace();
         Assert.Contains("No recorded runs yet.", (await work.Cli("history", "--db", work.Db)).Out);
         work.Record(null, Start, ("N.T", TestStatus.Passed, null));
-        work.Record(null, Start.AddHours(1), ("N.T", TestStatus.Failed, null));
+        work.Record(null, Start.AddSeconds(58), ("N.T", TestStatus.Failed, null));
         var lines = (await work.Cli("history", "--db", work.Db)).Out.Split('\n');
-        Assert.Matches(@"^\s+2\s+\S+ \S+\s+1 failed\s+5\.00s  built", lines[0]);
+        Assert.Matches($@"^\s+2\s+{Start.ToLocalTime():yyyy-MM-dd HH:mm}\s+1 failed\s+5\.00s  built", lines[0]);
         Assert.Matches(@"^\s+1 .* 1 passed ", lines[1]);
         Assert.Contains($"History: {work.Db} (", string.Join('\n', lines));
         Assert.Contains("bytes of source snapshots)", string.Join('\n', lines));
